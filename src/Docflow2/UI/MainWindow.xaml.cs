@@ -1939,11 +1939,12 @@ namespace Docflow2.UI
                 }
 
                 SendToHtml("pdfExported", new { ok = printed });
-                if (printed && string.IsNullOrEmpty(App.SelfTestPdfOut))
+                if (printed)
                 {
-                    Dispatcher.Invoke(() =>
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                        { FileName = pdfPath!, UseShellExecute = true }));
+                    if (string.IsNullOrEmpty(App.SelfTestPdfOut))
+                        Dispatcher.Invoke(() =>
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                            { FileName = pdfPath!, UseShellExecute = true }));
                     return;
                 }
 
