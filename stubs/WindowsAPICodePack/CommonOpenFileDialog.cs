@@ -7,9 +7,8 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None = 0,
-        Ok = 1,
-        Cancel = 2
+        Ok,
+        Cancel
     }
 
     public class CommonOpenFileDialog
@@ -27,16 +26,10 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 UseDescriptionForTitle = true,
                 ShowNewFolderButton = true
             };
-            var result = dlg.ShowDialog(new OwnerWindow(ownerWindowHandle));
+            var result = dlg.ShowDialog(new Docflow2.UI.MainWindow.WindowWrapper(ownerWindowHandle));
             if (result != DialogResult.OK) return CommonFileDialogResult.Cancel;
             FileName = dlg.SelectedPath;
             return CommonFileDialogResult.Ok;
-        }
-
-        private sealed class OwnerWindow : IWin32Window
-        {
-            public OwnerWindow(IntPtr handle) { Handle = handle; }
-            public IntPtr Handle { get; }
         }
     }
 }

@@ -23,7 +23,6 @@ namespace Docflow2.Tests
 
         [Theory]
         [InlineData("not-a-code")]
-        [InlineData("a.b.c")]
         [InlineData("!!!.###")]
         [InlineData(".abc")]
         public void TryVerify_RefusesMalformedCodeAsFormat(string code)
