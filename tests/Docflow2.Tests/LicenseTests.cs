@@ -139,5 +139,19 @@ namespace Docflow2.Tests
             later.TouchStartup(Now.AddDays(-3));
             Assert.Equal(0, later.TrialDaysRemaining(Now.AddDays(-3), 30));
         }
+
+        [Fact]
+        public void TouchStartup_TakesInCountsSavedByAnotherStore()
+        {
+            var app = new LicenseStore();
+            var cli = new LicenseStore();
+            cli.Data.dailyMcpCount = 3;
+            cli.Save();
+
+            app.TouchStartup(Now);
+            Assert.Equal(3, app.Data.dailyMcpCount);
+            app.Save();
+            Assert.Equal(3, new LicenseStore().Data.dailyMcpCount);
+        }
     }
 }

@@ -55,6 +55,11 @@ namespace Docflow2.Core
 
         public LicenseStore()
         {
+            Load();
+        }
+
+        private void Load()
+        {
             try
             {
                 if (File.Exists(StorePath))
@@ -72,6 +77,8 @@ namespace Docflow2.Core
         /// <summary>起動を記録する。最新時刻を更新し、時計が1時間以上戻っていれば巻き戻しを疑う。</summary>
         public void TouchStartup(DateTime nowUtc)
         {
+            // 別プロセス（--mcp-quota）が保存した回数を取り込んでから記録する
+            Load();
             var last = ParseUtc(Data.lastSeenUtc);
             if (last.HasValue && nowUtc < last.Value.AddHours(-1)) ClockRollbackSuspected = true;
             if (!last.HasValue || nowUtc > last.Value)

@@ -2368,6 +2368,7 @@ body {{
             if (_licenseStore == null) return;
             _licenseStore.Data.dailyRecordCount = _dailyRecordCount;
             _licenseStore.Data.dailyAiCount = _dailyAiCount;
+            if (_licenseStore.Data.dailyCountDate != _dailyCountDate) _licenseStore.Data.dailyMcpCount = 0;
             _licenseStore.Data.dailyCountDate = _dailyCountDate;
             _licenseStore.Save();
         }
