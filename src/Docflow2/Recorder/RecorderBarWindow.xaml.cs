@@ -105,13 +105,13 @@ namespace Docflow2.Recorder
             BtnFinish.Foreground = RecorderTheme.Brush(c.TextOnAccent);
         }
 
-        /// <summary>img/ の既存ファイル名末尾の番号の最大値 + 1。</summary>
+        /// <summary>img/ の既存の step_NNN の番号の最大値 + 1。</summary>
         private int NextImageNumber()
         {
             int max = 0;
             foreach (var f in Directory.GetFiles(_imgDir))
             {
-                var m = Regex.Match(Path.GetFileNameWithoutExtension(f), @"(\d+)$");
+                var m = Regex.Match(Path.GetFileNameWithoutExtension(f), @"^step_(\d+)$");
                 if (m.Success && int.TryParse(m.Groups[1].Value, out int n) && n > max) max = n;
             }
             return max + 1;
@@ -309,14 +309,15 @@ namespace Docflow2.Recorder
             MatchWebClicks();
         }
 
-        /// <summary>最近のステップと受信済みの通知で時刻が近いものを組にして名前を付ける。</summary>
+        /// <summary>受信済みの通知ごとに、最近のステップのうちクリック時刻が最も近いものに名前を付ける。</summary>
         private void MatchWebClicks()
         {
-            foreach (var s in _steps.Skip(Math.Max(0, _steps.Count - 5)).Where(x => !x.Named))
+            var recent = _steps.Skip(Math.Max(0, _steps.Count - 5)).ToList();
+            foreach (var d in _webClicks.ToList())
             {
-                var d = _webClicks.Where(w => w.Correlates(s.ClickUtc, WebMatchMs))
-                    .OrderBy(w => Math.Abs((w.ReceivedUtc - s.ClickUtc).TotalMilliseconds)).FirstOrDefault();
-                if (d == null) continue;
+                var s = recent.Where(x => d.Correlates(x.ClickUtc, WebMatchMs))
+                    .OrderBy(x => Math.Abs((d.ReceivedUtc - x.ClickUtc).TotalMilliseconds)).FirstOrDefault();
+                if (s == null || s.Named) continue;
                 _webClicks.Remove(d);
                 NameStep(s, d.Label);
             }

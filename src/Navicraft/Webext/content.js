@@ -2,6 +2,7 @@
 addEventListener('mousedown', e => {
   if (e.button !== 0 || !(e.target instanceof Element)) return;
   const el = e.target.closest('a,button,input,select,textarea,label,[role],[onclick]') || e.target;
+  if (el === document.body || el === document.documentElement) return; // 背景のクリックは名前を送らない
   const r = el.getBoundingClientRect();
   const msg = {
     label: label(el),
