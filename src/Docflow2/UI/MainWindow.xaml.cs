@@ -1048,6 +1048,7 @@ namespace Docflow2.UI
             if (_config is null) _config = new DocflowConfig();
             _config.BaseDirectory = baseDir;
             _configService.Save(_config);
+            new DirectoryInitializer().Initialize(baseDir);
 
             SendToHtml("setupDone", new { baseDir });
         }
