@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Docflow2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -73,6 +74,41 @@ namespace Docflow2.Tests
             var taken = JObject.FromObject(new FileLockManager().TryAcquireLock(md, "bob"));
             Assert.True((bool)taken["success"]!);
             Assert.Equal("bob", (string?)taken["lockedBy"]);
+        }
+
+        [Fact]
+        public void FileLockManager_OnlyOneOfTwoConcurrentCallersGetsANewLock()
+        {
+            var dir = TempDir();
+            for (int i = 0; i < 100; i++)
+            {
+                var md = Path.Combine(dir, "manual" + i + ".md");
+                using var start = new System.Threading.Barrier(2);
+                var tries = new[] { "alice", "bob" }.Select(user => System.Threading.Tasks.Task.Run(() =>
+                {
+                    start.SignalAndWait();
+                    return JObject.FromObject(new FileLockManager().TryAcquireLock(md, user));
+                })).ToArray();
+                Assert.Equal(1, tries.Count(t => (bool)t.Result["success"]!));
+            }
+        }
+
+        [Fact]
+        public void FileLockManager_CleanupKeepsALockFileTakenOverElsewhere()
+        {
+            var md = Path.Combine(TempDir(), "manual.md");
+            var lockPath = Path.Combine(Path.GetDirectoryName(md)!, ".lock-manual.md.json");
+            new FileLockManager().TryAcquireLock(md, "alice");
+            var locks = (System.Collections.Concurrent.ConcurrentDictionary<string, FileLockManager.LockInfo>)typeof(FileLockManager)
+                .GetField("_locks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+            locks[md].LastAccessed = DateTimeOffset.Now.AddMinutes(-31);
+            // 別プロセスの bob が期限切れのロックを引き継いだ
+            File.WriteAllText(lockPath, JsonConvert.SerializeObject(new FileLockManager.LockInfo
+            { User = "bob", LastAccessed = DateTimeOffset.Now, LockFilePath = lockPath }));
+
+            new FileLockManager().TryAcquireLock(Path.Combine(TempDir(), "other.md"), "alice");
+            Assert.True(File.Exists(lockPath));
+            Assert.False((bool)JObject.FromObject(new FileLockManager().TryAcquireLock(md, "alice"))["success"]!);
         }
 
         [Fact]

@@ -84,18 +84,22 @@ namespace Docflow2.Core
             // left by other processes are handled by the timestamp check below.
             CleanupExpiredLocks();
 
-            if (File.Exists(lockPath))
+            bool exists = File.Exists(lockPath);
+            if (exists)
             {
                 try
                 {
-                    // An unreadable or corrupt lock file is ignored and then overwritten, which
-                    // gives the lock to the caller.
-                    var info = JsonConvert.DeserializeObject<LockInfo>(File.ReadAllText(lockPath));
+                    // A corrupt lock file is ignored and then overwritten, which gives the lock to the
+                    // caller. One that another caller holds open, or has created and not yet written,
+                    // is not taken.
+                    var info = JsonConvert.DeserializeObject<LockInfo>(File.ReadAllText(lockPath))
+                        ?? throw new IOException("ロックファイルは他の利用者が書き込み中です");
                     // A lock held by the same user, or one idle for 30 minutes or more, is taken
                     // over. For example, a lock last touched at 10:00 expires at 10:30.
                     if (info.User != userName && DateTimeOffset.Now - info.LastAccessed < LockTimeout)
                         return new { success = false, lockedBy = info.User, expiresAt = info.LastAccessed + LockTimeout };
                 }
+                catch (IOException ex) when (ex is not FileNotFoundException) { return new { success = false, error = ex.Message }; }
                 catch { }
             }
 
@@ -104,7 +108,11 @@ namespace Docflow2.Core
             {
                 var dir = Path.GetDirectoryName(lockPath);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(lockPath, JsonConvert.SerializeObject(lockInfo));
+                // With no lock file before, CreateNew fails when another caller has created it since,
+                // so of two callers racing for a new lock only the first gets it.
+                using (var stream = new FileStream(lockPath, exists ? FileMode.Create : FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (var writer = new StreamWriter(stream))
+                    writer.Write(JsonConvert.SerializeObject(lockInfo));
                 // The key is the document path, not the lock path, to match the lookup in
                 // ReleaseLock.
                 _locks[mdPath] = lockInfo;
@@ -156,7 +164,15 @@ namespace Docflow2.Core
                 {
                     if (File.Exists(kvp.Value.LockFilePath))
                     {
-                        try { File.Delete(kvp.Value.LockFilePath); } catch { }
+                        try
+                        {
+                            // Only the lock file this process wrote is deleted; one taken over since
+                            // by another process names another user or time and stays.
+                            var info = JsonConvert.DeserializeObject<LockInfo>(File.ReadAllText(kvp.Value.LockFilePath));
+                            if (info.User == kvp.Value.User && info.LastAccessed == kvp.Value.LastAccessed)
+                                File.Delete(kvp.Value.LockFilePath);
+                        }
+                        catch { }
                     }
                     LockInfo removed;
                     _locks.TryRemove(kvp.Key, out removed);
