@@ -127,8 +127,15 @@ namespace Docflow2.UI
                     selfTestTimer.Start();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (ex is not WebView2RuntimeNotFoundException)
+                {
+                    // ランタイムはあるが起動に失敗した：実際のエラーを伝える
+                    MessageBox.Show("起動に失敗しました。\n\n" + ex.Message, "起動エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                    System.Windows.Application.Current.Shutdown();
+                    return;
+                }
                 string bundledRuntime = Path.Combine(
                     Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly()?.Location ?? "") ?? "",
                     "MicrosoftEdgeWebview2Setup.exe");
@@ -987,7 +994,9 @@ namespace Docflow2.UI
                     if (string.Equals(Path.GetFileName(dir!), safeName, StringComparison.Ordinal))
                     { SendToHtml("renameManualResult", new { ok = true, path = mdPath, oldPath = mdPath }); return; } // 変更なし
 
-                    string newDir = ResolveManualFolderPath(parent, safeName); // 同名は (2), (3) を付与
+                    string newDir = string.Equals(Path.GetFileName(dir!), safeName, StringComparison.OrdinalIgnoreCase)
+                        ? Path.Combine(parent, safeName)                 // 大文字小文字だけの変更は自分自身と重なるのでそのまま
+                        : ResolveManualFolderPath(parent, safeName);     // 同名は (2), (3) を付与
                     Directory.Move(dir!, newDir);
                     newMdPath = Path.Combine(newDir, Path.GetFileName(mdPath));
                 }
@@ -1301,8 +1310,7 @@ namespace Docflow2.UI
                 try
                 {
                     File.WriteAllText(tmpPath, content, System.Text.Encoding.UTF8);
-                    if (File.Exists(path)) File.Delete(path);
-                    File.Move(tmpPath, path);
+                    File.Move(tmpPath, path, true); // 置き換えに失敗しても元のファイルは残る
                     SendToHtml("saveResult", new { ok = true });
                     break;
                 }
@@ -1348,7 +1356,7 @@ namespace Docflow2.UI
                 {
                     await System.Threading.Tasks.Task.Delay(80);
                     var bounds = selectedBounds.Value;
-                    var bmp    = new System.Drawing.Bitmap(bounds.Width, bounds.Height);
+                    using var bmp = new System.Drawing.Bitmap(bounds.Width, bounds.Height);
                     using (var g = System.Drawing.Graphics.FromImage(bmp))
                         g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size);
 
@@ -1358,7 +1366,6 @@ namespace Docflow2.UI
                         bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                         b64 = Convert.ToBase64String(ms.ToArray());
                     }
-                    bmp.Dispose();
 
                     SendToHtml("screenshotCaptured", new { dataUrl = $"data:image/png;base64,{b64}" });
                 }
@@ -2258,9 +2265,10 @@ body {{
         {
             const int labelHeight = 30;
             const int gap = 6;
-            var images = imagePaths.Select(p => System.Drawing.Image.FromFile(p)).ToList();
+            var images = new List<System.Drawing.Image>();
             try
             {
+                foreach (var p in imagePaths) images.Add(System.Drawing.Image.FromFile(p)); // 途中で失敗しても読めた分は finally で解放
                 int width  = images.Max(im => im.Width);
                 int height = images.Sum(im => im.Height + labelHeight) + gap * (images.Count - 1);
                 using (var canvas  = new System.Drawing.Bitmap(width, height))
