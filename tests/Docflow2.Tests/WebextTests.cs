@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Navicraft.Webext;
 using Xunit;
@@ -58,7 +59,8 @@ namespace Docflow2.Tests
 
     public class ElementListenerTests
     {
-        private static readonly HttpClient Http = new HttpClient();
+        // 拡張機能のバックグラウンドからの要求と同じ Origin を付ける
+        private static readonly HttpClient Http = new HttpClient { DefaultRequestHeaders = { { "Origin", "chrome-extension://lcfjooiecahccmjaipimfaidcnaihadb" } } };
 
         private static string BaseUrl(ElementListener l)
         {
@@ -97,6 +99,28 @@ namespace Docflow2.Tests
             Assert.Equal(HttpStatusCode.OK, options.StatusCode);
             Assert.Equal("*", string.Join(",", options.Headers.GetValues("Access-Control-Allow-Origin")));
             Assert.Contains("POST", string.Join(",", options.Headers.GetValues("Access-Control-Allow-Methods")));
+        }
+
+        [Fact]
+        public async Task RequestsFromWebPagesOrWithoutOrigin_AreRefused()
+        {
+            using var l = new ElementListener();
+            int raised = 0;
+            l.RawJsonReceived += _ => Interlocked.Increment(ref raised);
+            l.Start();
+            var url = BaseUrl(l) + "/click";
+
+            var page = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent("{\"label\":\"偽\"}", Encoding.UTF8, "application/json") };
+            page.Headers.Add("Origin", "http://127.0.0.1:8765");
+            Assert.Equal(HttpStatusCode.Forbidden, (await Http.SendAsync(page)).StatusCode);
+            var preflight = new HttpRequestMessage(HttpMethod.Options, url);
+            preflight.Headers.Add("Origin", "https://example.com");
+            var refused = await Http.SendAsync(preflight);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.False(refused.Headers.Contains("Access-Control-Allow-Origin"));
+            using var plain = new HttpClient();
+            Assert.Equal(HttpStatusCode.Forbidden, (await plain.PostAsync(url, new StringContent("{}", Encoding.UTF8, "application/json"))).StatusCode);
+            Assert.Equal(0, raised);
         }
     }
 }

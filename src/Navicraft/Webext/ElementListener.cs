@@ -9,7 +9,7 @@ namespace Navicraft.Webext
     /// <summary>
     /// Local HTTP endpoint that receives click messages posted by the browser extension.
     /// Binds to the first free port in a small fixed range and raises each JSON body
-    /// posted to <c>/click</c> through <see cref="RawJsonReceived"/>.
+    /// posted to <c>/click</c> by an extension origin through <see cref="RawJsonReceived"/>.
     /// </summary>
     public class ElementListener : IDisposable
     {
@@ -84,6 +84,15 @@ namespace Navicraft.Webext
             try
             {
                 bool isClickPath = string.Equals((request.Url?.AbsolutePath ?? "").TrimEnd('/'), "/click", StringComparison.OrdinalIgnoreCase);
+
+                // Only the extension may post: its background script sends Origin chrome-extension://<id>,
+                // while a request from a web page carries that page's origin and is refused here.
+                if (!(request.Headers["Origin"] ?? "").StartsWith("chrome-extension://", StringComparison.OrdinalIgnoreCase))
+                {
+                    response.StatusCode = 403;
+                    response.Close();
+                    return;
+                }
 
                 if (request.HttpMethod == "OPTIONS")
                 {
